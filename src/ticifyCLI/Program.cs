@@ -11,7 +11,7 @@ namespace ticifyCLI
     {
         public static IEnumerable<IEnumerable<T>> Split<T>(this T[] arr, int size)
         {
-            for (var i = 0; i < arr.Length / size + 1; i++)
+            for (var i = 0; i < (arr.Length + size - 1) / size; i++)
             {
                 yield return arr.Skip(i * size).Take(size);
             }

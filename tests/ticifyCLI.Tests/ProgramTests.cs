@@ -118,6 +118,19 @@ namespace ticifyCLI.Tests
         }
 
         [Fact]
+        public void BuildWritesCodeOfExactly64KiBAsOneChunk()
+        {
+            File.WriteAllText("code/a.lua", new string('a', 65536));
+
+            RunMain();
+
+            var chunk = Assert.Single(ReadCart("tunnels.tic"));
+            Assert.Equal(ChunkBank.BANK0, chunk.Bank);
+            Assert.Equal(ChunkType.CODE, chunk.Type);
+            Assert.Equal(65536, chunk.Data.Length);
+        }
+
+        [Fact]
         public void InspectPrintsPositionsThenTypeAndBankOfEachChunk()
         {
             WriteCart("cart.tic",
