@@ -94,7 +94,7 @@ namespace ticifyCLI
                                 {
                                     Chunk chunk = new Chunk(binaryReader)
                                     {
-                                        Bank = (ChunkBank)((byte)bank)
+                                        Bank = (ChunkBank)bank
                                     };
                                     switch (chunk.Type)
                                     {
@@ -130,7 +130,7 @@ namespace ticifyCLI
                     {
                         var chunk = split.ElementAt(i);
                         var codeChunk = new Chunk(
-                            (ChunkBank)((byte)lastChunk--),
+                            (ChunkBank)lastChunk--,
                             ChunkType.CODE,
                             chunk.ToArray()
                         );

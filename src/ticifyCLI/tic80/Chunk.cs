@@ -66,8 +66,8 @@ namespace ticifyCLI.tic80
         public void Read(BinaryReader reader)
         {
             var chunkByte = reader.ReadByte();
-            Bank = (ChunkBank)((byte)(chunkByte >> 5));
-            Type = (ChunkType)((byte)(chunkByte & 0b11111));
+            Bank = (ChunkBank)(chunkByte >> 5);
+            Type = (ChunkType)(chunkByte & 0b11111);
             uint size = reader.ReadUInt16();
 
             if (size == 0 && ((Type == ChunkType.CODE) || (Type == ChunkType.BINARY)))
