@@ -55,7 +55,7 @@ namespace ticifyCLI
 
                 var codeBytes = Encoding.ASCII.GetBytes(mergeString);
 
-                var split = codeBytes.Split(65536);
+                var split = codeBytes.Split((int)Chunk.TIC_BANK_SIZE);
 
                 if (File.Exists("tunnels.tic")) File.Delete("tunnels.tic");
                 using (var binaryWriter = new BinaryWriter(File.OpenWrite("tunnels.tic")))
